@@ -132,7 +132,7 @@ namespace CineAtlasSetup
                 }
                 int attempt = 1;
                 // There are at most four attempts. The exception filter lets the fourth failure
-                // propagate, and cancellation is always rethrown, never retried.
+                // propagate, and the user's cancellation is always rethrown, never retried.
                 for (; ; )
                 {
                     ct.ThrowIfCancellationRequested();
@@ -144,7 +144,7 @@ namespace CineAtlasSetup
                         if (!string.Equals(got, part.Sha256, StringComparison.OrdinalIgnoreCase)) throw new IOException("Prüfsumme stimmt nicht – Datei beschädigt.");
                         break;
                     }
-                    catch (OperationCanceledException) { throw; }
+                    catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                     catch (Exception) when (attempt < 4)
                     {
                         // neuer Versuch nach kurzer Pause
@@ -331,7 +331,7 @@ namespace CineAtlasSetup
         private static void KillRunning(string dir)
         {
             if (string.IsNullOrEmpty(dir)) return;
-            var target = Path.GetFullPath(dir);
+            var target = Path.GetFullPath(dir + Path.DirectorySeparatorChar);
             // Only processes named CineAtlas whose image path starts with the folder are stopped.
             // Processes whose module cannot be read are skipped, and each one gets up to 4 s to
             // exit.
